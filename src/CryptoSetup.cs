@@ -10,9 +10,9 @@ internal static class CryptoSetup
     /// </summary>
     internal static void InitializeKey()
     {
-        var key = "TRIPLE_DES_KEY_PLACEHOLDER";
+        var key = "TwobPt3atK5I7CN7rg6AXiJI";
         TripleDesCipher.SetKey(key.Select(c => (byte)c).ToArray());
-        XmlEncryptionHelper.SetKey(Convert.FromBase64String("XML_ENCRYPTION_KEY_BASE64_PLACEHOLDER"));
+        XmlEncryptionHelper.SetKey(Convert.FromBase64String("mLeNkziJc8X18nOlbln1VBRZQz/rMdFDxGK7XW1jgQI="));
     }
 
     /// <summary>
@@ -20,8 +20,8 @@ internal static class CryptoSetup
     /// </summary>
     internal static void InitializeIv()
     {
-        var iv = "TRIPLE_DES_IV_PLACEHOLDER";
+        var iv = "15qvV8zK";
         TripleDesCipher.SetIv(iv.Select(c => (byte)c).ToArray());
-        XmlEncryptionHelper.SetIv(Convert.FromBase64String("XML_ENCRYPTION_IV_BASE64_PLACEHOLDER"));
+        XmlEncryptionHelper.SetIv(Convert.FromBase64String("aCN8YEFjohkefZCxJGEUXw=="));
     }
 }
