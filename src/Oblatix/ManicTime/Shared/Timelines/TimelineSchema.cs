@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Shared.Timelines;
+
+/// <summary>
+/// A timeline's type, named like "ManicTime/Applications".
+/// </summary>
+public record TimelineType(string Name);
+
+public record TimelineSchema(TimelineType Type);
