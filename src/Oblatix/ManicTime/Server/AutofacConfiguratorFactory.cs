@@ -1,6 +1,7 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Server.ActiveDirectory;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
@@ -46,6 +47,7 @@ public class AutofacConfiguratorFactory
         builder.RegisterType<FileSystemXmlRepository>().SingleInstance();
         builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
 
+        builder.RegisterActiveDirectory();
         builder.RegisterBuildCallback(scope => LicenseController.Initialize(scope.Resolve<LicenseResolver>()));
 
         IContainer? container = null;

@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.ActiveDirectory;
+
+public interface IActiveDirectoryApi
+{
+    ActiveDirectoryDomain[] GetDomains();
+}

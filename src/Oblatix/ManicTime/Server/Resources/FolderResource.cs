@@ -1,0 +1,11 @@
+namespace Oblatix.ManicTime.Server.Resources;
+
+/// <summary>
+/// A legacy timeline folder.
+/// </summary>
+public class FolderResource
+{
+    public string? DisplayName { get; set; }
+    public string? Color { get; set; }
+    public string? DisplayKey { get; set; }
+}

@@ -1,0 +1,16 @@
+namespace Oblatix.ManicTime.Server.Resources;
+
+/// <summary>
+/// A legacy timeline group; FolderId names a folder of the same timeline.
+/// </summary>
+public class GroupResource
+{
+    public string? DisplayName { get; set; }
+    public string? Color { get; set; }
+    public bool? SkipColor { get; set; }
+    public string? Icon16 { get; set; }
+    public string? Icon32 { get; set; }
+    public string? FolderId { get; set; }
+    public string? DisplayKey { get; set; }
+    public string? TextData { get; set; }
+}
