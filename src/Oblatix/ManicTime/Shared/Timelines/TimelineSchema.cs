@@ -1,7 +1,7 @@
 namespace Oblatix.ManicTime.Shared.Timelines;
 
 /// <summary>
-/// A timeline's type, named like "ManicTime/Applications".
+/// A timeline's type, named like "Applications".
 /// </summary>
 public record TimelineType(string Name);
 

@@ -5,8 +5,8 @@ namespace Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
 /// </summary>
 public static class ChangeLogSchemas
 {
-    public static readonly TimelineSchema Application = new(new TimelineType("ManicTime/Applications"));
-    public static readonly TimelineSchema Document = new(new TimelineType("ManicTime/Documents"));
-    public static readonly TimelineSchema ComputerUsage = new(new TimelineType("ManicTime/ComputerUsage"));
-    public static readonly TimelineSchema Tag = new(new TimelineType("ManicTime/Tags"));
+    public static readonly TimelineSchema Application = new(new TimelineType("Applications"));
+    public static readonly TimelineSchema Document = new(new TimelineType("Documents"));
+    public static readonly TimelineSchema ComputerUsage = new(new TimelineType("ComputerUsage"));
+    public static readonly TimelineSchema Tag = new(new TimelineType("Tags"));
 }
