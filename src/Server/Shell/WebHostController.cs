@@ -133,6 +133,7 @@ namespace Server.Shell
                 ScreenshotStorageConfigurationService.DefaultProviderName = "LocalDisk";
                 
                 _serviceProvider = AutofacConfiguratorFactory.Create(_appSettings, startupArguments).Configure();
+                _startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
                 _webHost = _serviceProvider.GetRequiredService<IWebHost>();
                 _webHost.Initialize<TStartup>(additionalControllerAssemblies, _fileLoggerWriter);
                 

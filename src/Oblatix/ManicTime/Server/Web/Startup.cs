@@ -1,0 +1,71 @@
+using System.Reflection;
+using System.Text.Encodings.Web;
+using Autofac;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.Extensions.Options;
+using Oblatix.ManicTime.Server.AppInsights;
+using Oblatix.ManicTime.Server.Authentication.ManicTime;
+using Oblatix.ManicTime.Server.Ui;
+using Oblatix.ManicTime.Shared.Mediator;
+
+namespace Oblatix.ManicTime.Server.Web;
+
+/// <summary>
+/// The web application: MVC controllers (Newtonsoft JSON) of the server's and the additional assemblies,
+/// authentication, UI requests, data protection and App Insights.
+/// </summary>
+public class Startup(IConfiguration configuration, IContainer container, Assembly[] additionalControllerAssemblies)
+{
+    public void ConfigureServices(IServiceCollection services)
+    {
+        var mvc = services.AddControllers().AddNewtonsoftJson();
+        foreach (var assembly in additionalControllerAssemblies)
+        {
+            mvc.AddApplicationPart(assembly);
+        }
+
+        var requestTypeCache = new RequestTypeCache(additionalControllerAssemblies.Prepend(typeof(Startup).Assembly));
+        services.AddSingleton(requestTypeCache);
+        foreach (var (service, implementation) in requestTypeCache.HandlerTypes)
+        {
+            services.AddTransient(service, implementation);
+        }
+
+        // Authentication scheme: the handler of ManicTimeAuthenticationModule.SchemeName goes here in
+        // place of ChallengeOnlyAuthenticationHandler.
+        services.AddAuthentication(ManicTimeAuthenticationModule.SchemeName)
+            .AddScheme<AuthenticationSchemeOptions, ChallengeOnlyAuthenticationHandler>(ManicTimeAuthenticationModule.SchemeName, null);
+        services.AddAuthorization();
+
+        services.ConfigureDataProtection(container);
+
+        var samplingSection = configuration.GetSection("AppInsightsSampling");
+        services.Configure<AppInsightsSamplingSettings>(samplingSection);
+        services.AddApplicationInsightsTelemetry(options =>
+        {
+            // A configured percentage replaces the built-in adaptive sampling (ConfigureAppInsights).
+            options.EnableAdaptiveSampling = samplingSection["Percentage"] == null;
+            // It would query the Azure VM metadata address at every start.
+            options.EnableAzureInstanceMetadataTelemetryModule = false;
+        });
+    }
+
+    public void Configure(IApplicationBuilder app)
+    {
+        app.ConfigureAppInsights();
+        app.UseRouting();
+        app.UseAuthentication();
+        app.UseUi();
+        app.UseAuthorization();
+        app.UseEndpoints(endpoints => endpoints.MapControllers());
+    }
+}
+
+/// <summary>
+/// Authenticates no one, so a request that needs a user is challenged with 401.
+/// </summary>
+internal class ChallengeOnlyAuthenticationHandler(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder)
+    : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, encoder)
+{
+    protected override Task<AuthenticateResult> HandleAuthenticateAsync() => Task.FromResult(AuthenticateResult.NoResult());
+}
