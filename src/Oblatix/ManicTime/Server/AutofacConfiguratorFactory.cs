@@ -2,6 +2,7 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.StartupServices;
@@ -45,6 +46,7 @@ public class AutofacConfiguratorFactory
         builder.RegisterType<CloudWebCatApiKeyProvider>().SingleInstance();
         builder.RegisterType<FileSystemXmlRepository>().SingleInstance();
         builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
+        builder.RegisterUsers();
 
         builder.RegisterBuildCallback(scope => LicenseController.Initialize(scope.Resolve<LicenseResolver>()));
 

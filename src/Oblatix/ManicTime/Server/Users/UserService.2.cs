@@ -4,10 +4,10 @@ using System.Linq;
 using System.Runtime.Versioning;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.Commands;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Users;
+using Microsoft.EntityFrameworkCore;
 
 namespace Oblatix.ManicTime.Server.Users {
     public partial class UserService: IUserService {
@@ -25,57 +25,6 @@ namespace Oblatix.ManicTime.Server.Users {
             var user = await DeactivateAsync((ServerUser) manicTimeUser, cancellationToken);
             await GenerateNewLockSecretsAsync(user, cancellationToken);
             return user;
-        }
-
-        public async Task<ServerUser> ResetPasswordAsync(ManicTimeUser manicTimeUser,
-            CancellationToken cancellationToken) {
-            // Each call creates a fresh GUID, so any earlier reset secret is replaced.
-            var passwordResetSecret = Guid.NewGuid().ToString();
-            var user = await GenerateNewPasswordResetSecretAsync(manicTimeUser, passwordResetSecret, cancellationToken);
-            return user;
-        }
-
-        public async Task<ServerUser> ResetPasswordHardAsync(ManicTimeUser manicTimeUser,
-            CancellationToken cancellationToken) {
-            // The user is deactivated and saved first, then the password hash and the lock secrets
-            // are regenerated in that order.
-            var user = await DeactivateAsync((ServerUser) manicTimeUser, cancellationToken);
-            await GenerateNewPasswordHashAsync(user, null, cancellationToken);
-            await GenerateNewLockSecretsAsync(user, cancellationToken);
-            return user;
-        }
-
-        public async Task ChangeUserEmailAsync(int userId, string? email, CancellationToken cancellationToken) {
-            await using var context = await CreateContextAsync();
-            var user = await context.Users.FirstOrDefaultAsync(r => r.UserId == userId, cancellationToken);
-            if (user == null) {
-                throw new Exception("User not found.");
-            }
-            // A null email is stored as given. A missing user raises an exception instead of being
-            // skipped.
-            user.Email = email;
-            await context.SaveChangesAsync(cancellationToken);
-        }
-
-        public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken) {
-            await using var context = await CreateContextAsync();
-            // This clears TempLockSecret for users whose DateCreated is more than an hour before
-            // the local current time. It runs as one bulk update, without loading the rows.
-            var hourAgo = DateTimeOffset.Now - new TimeSpan(1, 0, 0);
-            var users = await context
-                .Users.Where(r => r.DateCreated < hourAgo && r.TempLockSecret != null)
-                .ExecuteUpdateAsync(r => r.SetProperty(q => q.TempLockSecret, null), cancellationToken);
-        }
-
-        public async Task SetMailErrorAsync(int userId, string? mailError, CancellationToken cancellationToken) {
-            await using var context = await CreateContextAsync();
-            var user =
-                await context.Users.FirstOrDefaultAsync(r => r.UserId == userId, cancellationToken: cancellationToken);
-            if (user == null) {
-                throw new Exception("User not found.");
-            }
-            user.MailErrorMessage = mailError;
-            await context.SaveChangesAsync(cancellationToken);
         }
 
         [SupportedOSPlatform("windows")]
@@ -110,12 +59,6 @@ namespace Oblatix.ManicTime.Server.Users {
             await context.Database.ExecuteSqlInterpolatedAsync(
                 $"EXEC dbo.spUser_DeleteUserTimelines @UserId = {userId}",
                 cancellationToken);
-        }
-
-        public async Task<ServerUser> DeactivateAsync(ServerUser serverUser, CancellationToken cancellationToken) {
-            serverUser.IsActive = false;
-            await UpdateAsync(serverUser, cancellationToken);
-            return serverUser;
         }
 
         public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default) {

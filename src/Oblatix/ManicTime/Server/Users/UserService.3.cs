@@ -5,9 +5,6 @@ using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Extensions;
-using Oblatix.ManicTime.Shared.MultiTimelines;
-using Oblatix.ManicTime.Shared.ProductivityAndCategories;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -55,7 +52,7 @@ namespace Oblatix.ManicTime.Server.Users
                 .ConfigureAwait(false);
         }
 
-        public async Task<ServerUser> CreateUserAsync(
+        private async Task<ServerUser> CreateUserWithSeatRuleAsync(
             IUserSource manicTimeUser,
             CancellationToken cancellationToken)
         {

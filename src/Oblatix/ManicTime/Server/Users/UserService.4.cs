@@ -1,26 +1,15 @@
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.Configuration;
-using Oblatix.ManicTime.Server.Filters.Logging;
-using Oblatix.ManicTime.Server.Filters.Password;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Reports.LeaveOfAbsence;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Projects;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.TimeProviders;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Users.TimelinePermissions;
-using Oblatix.ManicTime.Shared.Users.UserPreferences;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
-using Config = Oblatix.ManicTime.Shared.Configuration.AppSettings;
-using Log = Oblatix.ManicTime.Shared.Logging.Log;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Users.Groups.New;
-using Oblatix.ManicTime.Shared.Users.UserProfiles;
 
 namespace Oblatix.ManicTime.Server.Users;
 

@@ -62,25 +62,7 @@ namespace Oblatix.ManicTime.Server.Users
 
             foreach (var user in users)
             {
-                await UpdateUserDetailsFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
-            }
-        }
-
-        private async Task UpdateUserDetailsFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
-        {
-            using var dbTask = Profiler.Task("UserService.UpdateUserDetailsFromActiveDirectoryAsync", null);
-
-            var windowsUser = (WindowsUser)user;
-            var userDetails = await FindWindowsADUserDetails(new {Username = windowsUser.UserKey, Domain = windowsUser.DomainName});
-            if (userDetails == null)
-            {
-               return;
-            }
-
-            if (!string.Equals(user.Name, userDetails.Name, StringComparison.Ordinal))
-            {
-                user = user.SetName(userDetails.Name);
-                await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
+                await UpdateNameFromActiveDirectory(user, cancellationToken).ConfigureAwait(false);
             }
         }
     }

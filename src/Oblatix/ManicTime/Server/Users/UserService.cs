@@ -140,7 +140,7 @@ namespace Oblatix.ManicTime.Server.Users
         {
             foreach (var manicTimeUser in users)
             {
-                (DesktopUser windowsUser, UserSearchError? error) = _windowsUserFinder.FindByName(manicTimeUser.Username);
+                (WindowsUser windowsUser, UserSearchError? error) = _windowsUserFinder.FindByName(manicTimeUser.Username);
 
                 // Only users the directory cannot find are touched. Users that are found are left
                 // unchanged, and this method never reactivates anyone.
@@ -305,6 +305,9 @@ namespace Oblatix.ManicTime.Server.Users
 
         public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
         {
+            if (manicTimeUser is ManicTimeUser)
+                return await CreateUserWithSeatRuleAsync(manicTimeUser, cancellationToken);
+
             var activeUsers = Array.Empty<ServerUser>();
 
             if (manicTimeUser.GetUserSourceType() == UserSourceType.Windows) // we only care about windows users for now
@@ -421,19 +424,9 @@ namespace Oblatix.ManicTime.Server.Users
             }
         }
 
-        public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-        {
-            return await _userDatabase.UnlockAsync(user.Username, cancellationToken);
-        }
-
         public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
         {
             return await _userDatabase.LockAsync(user.Username, cancellationToken);
-        }
-
-        public async Task<ServerUser?> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default)
-        {
-            return await _userDatabase.SetPrimaryTeamAsync(userId, primaryTeamId, cancellationToken);
         }
     }
 

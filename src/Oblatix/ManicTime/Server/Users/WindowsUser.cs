@@ -19,6 +19,18 @@ public class WindowsUser : IUserSource
 
 	public string Username { get; }
 
+	public string Name => Username;
+
+	/// <summary>
+	/// The account is known by its security identifier; its directory GUID and e-mail are not
+	/// known here (the e-mail comes with GetUserDetailsAsync).
+	/// </summary>
+	public string ObjectSid => UserKey;
+
+	public string? ObjectGuid => null;
+
+	public string? Email => null;
+
 	public WindowsUser(string securityId, string username,
 		Func<string, CancellationToken, Task<UserDetails>> getUserDetailsBySidAsync = null)
 	{

@@ -4,7 +4,6 @@ using System.Runtime.Versioning;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Users;
 using Oblatix.ManicTime.Shared.Windows;
@@ -30,6 +29,30 @@ public class WindowsUserFinder : IWindowsUserFinder
 		catch (SystemException)
 		{
 			return null;
+		}
+	}
+
+	/// <summary>
+	/// Like Find, and tells why no account was found.
+	/// </summary>
+	[SupportedOSPlatform("windows")]
+	public (WindowsUser, UserSearchError?) FindByName(string username)
+	{
+		var identifier = username.Contains('\\') || username.Contains('@')
+			? username
+			: $"{SharedWindowsHelper.GetMachineNetBiosDomain()}\\{username}";
+		try
+		{
+			var user = FindByIdentityReference(new NTAccount(identifier).Translate(typeof(SecurityIdentifier)));
+			return (user, user == null ? UserSearchError.UserNotFound : null);
+		}
+		catch (IdentityNotMappedException)
+		{
+			return (null, UserSearchError.UserNotFound);
+		}
+		catch (SystemException)
+		{
+			return (null, UserSearchError.SearchFailed);
 		}
 	}
 
