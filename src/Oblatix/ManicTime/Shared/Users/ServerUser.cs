@@ -120,7 +120,7 @@ public class ServerUser : IUserSource
             Password = password,
         };
 
-    public static string MakeInitials(string name) =>
+    private static string MakeInitials(string name) =>
         string.Concat(name.Split(' ', '.', '@', '\\', '_').Where(p => p.Length > 0).Take(2).Select(p => char.ToUpperInvariant(p[0])));
 
     public ServerUser Archive() => new(this) { IsInactive = true };
