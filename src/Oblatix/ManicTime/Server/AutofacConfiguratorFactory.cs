@@ -3,6 +3,7 @@ using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.ActiveDirectory;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
@@ -47,6 +48,7 @@ public class AutofacConfiguratorFactory
         builder.RegisterType<CloudWebCatApiKeyProvider>().SingleInstance();
         builder.RegisterType<FileSystemXmlRepository>().SingleInstance();
         builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
+        builder.RegisterUsers();
         builder.RegisterWeb();
 
         builder.RegisterActiveDirectory();
