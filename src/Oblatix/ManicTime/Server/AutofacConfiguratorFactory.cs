@@ -2,6 +2,7 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.ActiveDirectory;
+using Oblatix.ManicTime.Server.PrimaryTeams;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Web;
@@ -52,6 +53,8 @@ public class AutofacConfiguratorFactory
         builder.RegisterWeb();
 
         builder.RegisterActiveDirectory();
+        builder.RegisterPrimaryTeams();
+        builder.RegisterType<PrimaryTeamsStartupService>().As<IStartupService>().SingleInstance();
         builder.RegisterBuildCallback(scope => LicenseController.Initialize(scope.Resolve<LicenseResolver>()));
 
         IContainer? container = null;
