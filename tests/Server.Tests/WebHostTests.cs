@@ -27,23 +27,30 @@ public sealed class StartedServer : IDisposable
     private readonly WebHostController _controller;
     private bool _stopped;
 
-    public StartedServer()
+    public StartedServer() : this([])
+    {
+    }
+
+    internal StartedServer(params (string Key, string Value)[] values)
     {
         CryptoSetup.InitializeKey();
         CryptoSetup.InitializeIv();
-        var settings = new GlobalAppSettings(new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["DataDir"] = DataDir, ["urls"] = "http://127.0.0.1:0" })
+        Settings = new GlobalAppSettings(new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?>(values.Select(v => KeyValuePair.Create<string, string?>(v.Key, v.Value)))
+                { ["DataDir"] = DataDir, ["urls"] = "http://127.0.0.1:0" })
             .Build());
-        var fileLoggerWriter = new FileLoggerWriter(settings.GetSnapshot().LogsDir());
+        var fileLoggerWriter = new FileLoggerWriter(Settings.GetSnapshot().LogsDir());
         ApplicationLog.Initialize(fileLoggerWriter);
         Console.SetOut(Output);
         ConsoleWriter.Initialize(new JsonSerializedConsoleWriterOutput());
-        _controller = new WebHostController(settings, fileLoggerWriter, () => TimeSpan.Zero);
+        _controller = new WebHostController(Settings, fileLoggerWriter, () => TimeSpan.Zero);
         Url = _controller.Initialize<Startup>(new ServerStartupArguments([]), [typeof(StartedServer).Assembly], true);
         Client = new HttpClient { BaseAddress = new Uri(Url) };
     }
 
     public string DataDir { get; } = Path.Combine(Path.GetTempPath(), "server-tests-" + Guid.NewGuid().ToString("N"));
+
+    public GlobalAppSettings Settings { get; }
 
     public StringWriter Output { get; } = new();
 

@@ -1,10 +1,8 @@
 using System.Reflection;
-using System.Text.Encodings.Web;
 using Autofac;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.Extensions.Options;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
+using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Shared.Mediator;
 
@@ -18,7 +16,7 @@ public class Startup(IConfiguration configuration, IContainer container, Assembl
 {
     public void ConfigureServices(IServiceCollection services)
     {
-        var mvc = services.AddControllers().AddNewtonsoftJson();
+        var mvc = services.AddControllers(options => options.Filters.Add<OperationNotAuthorizedFilter>()).AddNewtonsoftJson();
         foreach (var assembly in additionalControllerAssemblies)
         {
             mvc.AddApplicationPart(assembly);
@@ -31,10 +29,7 @@ public class Startup(IConfiguration configuration, IContainer container, Assembl
             services.AddTransient(service, implementation);
         }
 
-        // Authentication scheme: the handler of ManicTimeAuthenticationModule.SchemeName goes here in
-        // place of ChallengeOnlyAuthenticationHandler.
-        services.AddAuthentication(ManicTimeAuthenticationModule.SchemeName)
-            .AddScheme<AuthenticationSchemeOptions, ChallengeOnlyAuthenticationHandler>(ManicTimeAuthenticationModule.SchemeName, null);
+        ManicTimeAuthenticationModule.AddAuthentication(services);
         services.AddAuthorization();
 
         services.ConfigureDataProtection(container);
@@ -55,17 +50,9 @@ public class Startup(IConfiguration configuration, IContainer container, Assembl
         app.ConfigureAppInsights();
         app.UseRouting();
         app.UseAuthentication();
+        ManicTimeAuthenticationModule.UseUserContext(app);
         app.UseUi();
         app.UseAuthorization();
         app.UseEndpoints(endpoints => endpoints.MapControllers());
     }
-}
-
-/// <summary>
-/// Authenticates no one, so a request that needs a user is challenged with 401.
-/// </summary>
-internal class ChallengeOnlyAuthenticationHandler(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder)
-    : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, encoder)
-{
-    protected override Task<AuthenticateResult> HandleAuthenticateAsync() => Task.FromResult(AuthenticateResult.NoResult());
 }
