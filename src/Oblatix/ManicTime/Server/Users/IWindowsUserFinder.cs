@@ -5,7 +5,6 @@ namespace Oblatix.ManicTime.Server.Users;
 public enum UserSearchError
 {
     UserNotFound,
-    SearchFailed,
 }
 
 /// <summary>

@@ -33,27 +33,13 @@ public class WindowsUserFinder : IWindowsUserFinder
 	}
 
 	/// <summary>
-	/// Like Find, and tells why no account was found.
+	/// Like Find; a name that no account has is told as not found.
 	/// </summary>
 	[SupportedOSPlatform("windows")]
 	public (WindowsUser, UserSearchError?) FindByName(string username)
 	{
-		var identifier = username.Contains('\\') || username.Contains('@')
-			? username
-			: $"{SharedWindowsHelper.GetMachineNetBiosDomain()}\\{username}";
-		try
-		{
-			var user = FindByIdentityReference(new NTAccount(identifier).Translate(typeof(SecurityIdentifier)));
-			return (user, user == null ? UserSearchError.UserNotFound : null);
-		}
-		catch (IdentityNotMappedException)
-		{
-			return (null, UserSearchError.UserNotFound);
-		}
-		catch (SystemException)
-		{
-			return (null, UserSearchError.SearchFailed);
-		}
+		var user = Find(username);
+		return (user, user == null ? UserSearchError.UserNotFound : null);
 	}
 
 	[SupportedOSPlatform("windows")]
