@@ -13,7 +13,7 @@ public static class AppSettingsExtensions
     public static DateTime? MinActivityDate(this IGlobalAppSettingsSnapshot settings) => settings.Get<DateTime?>("MinActivityDate");
 
     /// <summary>
-    /// The server's own user store ("ManicTime") unless "Windows" or "OpenIdConnect" is set.
+    /// The server's own user store unless "Windows" or "OpenIdConnect" is set.
     /// </summary>
     public static string AuthenticationType(this IGlobalAppSettingsSnapshot settings) =>
         settings.Get<string>("AuthenticationType") ?? "ManicTime";
