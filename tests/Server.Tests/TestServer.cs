@@ -25,10 +25,7 @@ internal sealed class TestServer : IDisposable
             .Build();
         Settings = new GlobalAppSettings(configuration);
         Services = AutofacConfiguratorFactory.Create(Settings, new ServerStartupArguments([])).Configure();
-        foreach (var service in Services.GetServices<IStartupService>())
-        {
-            service.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
-        }
+        Get<StartupServiceController>().StartAllServicesAsync(CancellationToken.None).GetAwaiter().GetResult();
     }
 
     public string DataDir { get; }
@@ -41,10 +38,7 @@ internal sealed class TestServer : IDisposable
 
     public void Dispose()
     {
-        foreach (var service in Services.GetServices<IStartupService>())
-        {
-            service.StopAsync(CancellationToken.None).GetAwaiter().GetResult();
-        }
+        Get<StartupServiceController>().StopAllServicesAsync(TimeSpan.FromMinutes(1), CancellationToken.None).GetAwaiter().GetResult();
 
         Services.GetRequiredService<IContainer>().Dispose();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();

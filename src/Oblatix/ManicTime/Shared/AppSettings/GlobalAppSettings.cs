@@ -168,11 +168,7 @@ public class GlobalAppSettings
 
         private JObject First => _values.Values.First();
 
-        public T? Get<T>(string path)
-        {
-            var token = First.SelectToken(path);
-            return token == null ? new Snapshot(_owner._startupValues, new JObject()).Get<T>(path) : token.ToObject<T>();
-        }
+        public T? Get<T>(string path) => new Snapshot(_owner._startupValues, First).Get<T>(path);
 
         public void Set(string rootKey, object? value) => First[rootKey] = value == null ? JValue.CreateNull() : JToken.FromObject(value);
 
