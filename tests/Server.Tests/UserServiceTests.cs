@@ -37,6 +37,8 @@ public class UserServiceTests
         Assert.Equal(("ann@x.io", "Ann@x.io", "lock"), (first.User.UserKey, first.User.Email, TripleDesCipher.Decrypt(first.User.LockSecret!)));
         Assert.Equal(["Bob@x.io", "Ann@x.io"], users.Select(u => u.Username));
         Assert.Equal(first.User.Id, users[1].Id);
+        Assert.False((await service.GetOrCreateUserAsync(service.CreateUserSource("BOB@x.io", lockSecret: "l"), default)).WasCreated);
+        Assert.Single(await server.Get<IUserDatabase>().GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", "bob@x.io"), default));
         await Assert.ThrowsAsync<ArgumentException>(() => service.CreateUserAsync(service.CreateUserSource("not-an-address", lockSecret: "l"), default));
 
         var windows = new WindowsUser("S-1-5-21-7", "DOM\\carl");

@@ -72,7 +72,7 @@ public class UserDatabase(GlobalAppSettings settings, TokenGenerator tokenGenera
     }
 
     public Task<ServerUser?> GetAsync(string username, CancellationToken cancellationToken) =>
-        FirstAsync(u => u.Username == username, cancellationToken);
+        FirstAsync(u => EF.Functions.Collate(u.Username, "NOCASE") == username, cancellationToken);
 
     public Task<ServerUser?> GetAsync(int userId, CancellationToken cancellationToken) =>
         FirstAsync(u => u.UserId == userId, cancellationToken);
