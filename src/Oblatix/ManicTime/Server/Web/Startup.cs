@@ -38,8 +38,8 @@ public class Startup(IConfiguration configuration, IContainer container, Assembl
         services.Configure<AppInsightsSamplingSettings>(samplingSection);
         services.AddApplicationInsightsTelemetry(options =>
         {
-            // A configured percentage replaces the built-in adaptive sampling (ConfigureAppInsights).
-            options.EnableAdaptiveSampling = samplingSection["Percentage"] == null;
+            // A percentage from 0 to 100 replaces the built-in adaptive sampling (ConfigureAppInsights).
+            options.EnableAdaptiveSampling = samplingSection.GetValue<double?>("Percentage") is not (>= 0 and <= 100);
             // It would query the Azure VM metadata address at every start.
             options.EnableAzureInstanceMetadataTelemetryModule = false;
         });
