@@ -31,7 +31,7 @@ public class PrimaryTeamUpdaterScheduler
             _pending?.Cancel();
             var pending = _pending = CancellationTokenSource.CreateLinkedTokenSource(_stopped.Token);
             var previous = _running;
-            _running = RunAsync(previous, delay, pending.Token);
+            _running = RunAsync(previous, delay, pending.Token, _stopped.Token);
         }
     }
 
@@ -47,13 +47,16 @@ public class PrimaryTeamUpdaterScheduler
         await running.ConfigureAwait(false);
     }
 
-    private async Task RunAsync(Task previous, TimeSpan delay, CancellationToken cancellationToken)
+    private async Task RunAsync(Task previous, TimeSpan delay, CancellationToken cancellationToken, CancellationToken stopped)
     {
         try
         {
-            await Task.Delay(delay, cancellationToken).ConfigureAwait(false);
+            // A replaced request still ends after the previous one, so the next request waits for a running update.
+            var delayed = Task.Delay(delay, cancellationToken);
             await previous.ConfigureAwait(false);
-            await _primaryTeamUpdater.UpdateAsync(cancellationToken).ConfigureAwait(false);
+            await delayed.ConfigureAwait(false);
+            cancellationToken.ThrowIfCancellationRequested();
+            await _primaryTeamUpdater.UpdateAsync(stopped).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
