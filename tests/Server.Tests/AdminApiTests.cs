@@ -71,7 +71,10 @@ public class AdminApiTests
         var userService = services.GetRequiredService<UserService>();
         await userService.GetOrCreateUserAsync(userService.CreateUserSource("locked@x.io", lockSecret: "lock"), default);
 
-        Assert.Equal(HttpStatusCode.Forbidden, (await (await SignInAsync(server, "other@x.io", false)).GetAsync("ui-api/setup")).StatusCode);
+        var other = await SignInAsync(server, "other@x.io", false);
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("ui-api/setup")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("ui-api/setup/checkUser?clientUsername=user@x.io")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.PostAsync("ui-api/setup", null)).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await admin.GetAsync("ui-api/setup")).StatusCode);
         Assert.Equal(["0", "1", "2", "0"], await Task.WhenAll(new[] { "", "User@x.io", "locked@x.io", "nobody@x.io" }
             .Select(name => admin.GetStringAsync("ui-api/setup/checkUser?clientUsername=" + name))));

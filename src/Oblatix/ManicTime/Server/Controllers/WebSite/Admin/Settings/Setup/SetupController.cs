@@ -48,6 +48,8 @@ public class SetupController(
     [SuppressMessage("Critical Bug", "S2583: Change this condition so that it does not always evaluate to \"True\". Some code paths are unreachable", Justification = "<Pending>")]
     public async Task<object> CheckUser(string? clientUsername, string? clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
         try
         {
             if (String.IsNullOrEmpty(clientUsername))
@@ -95,6 +97,8 @@ public class SetupController(
     [Route("")]
     public object Post(CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
         Response.ContentType = MediaTypes.ApplicationJson;
         Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
 
