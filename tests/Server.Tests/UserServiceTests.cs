@@ -34,7 +34,7 @@ public class UserServiceTests
         var users = await service.GetOrCreateUsersAsync([service.CreateUserSource("Bob@x.io", lockSecret: "l"), service.CreateUserSource("Ann@x.io")], default);
 
         Assert.True(first.WasCreated);
-        Assert.Equal(("ann@x.io", "Ann@x.io", "lock"), (first.User.UserKey, first.User.Email, TripleDesCipher.Decrypt(first.User.LockSecret!)));
+        Assert.Equal(("ann@x.io", "Ann@x.io", "lock", 0), (first.User.UserKey, first.User.Email, TripleDesCipher.Decrypt(first.User.LockSecret!), first.User.ServerAdministrator));
         Assert.Equal(["Bob@x.io", "Ann@x.io"], users.Select(u => u.Username));
         Assert.Equal(first.User.Id, users[1].Id);
         Assert.False((await service.GetOrCreateUserAsync(service.CreateUserSource("BOB@x.io", lockSecret: "l"), default)).WasCreated);

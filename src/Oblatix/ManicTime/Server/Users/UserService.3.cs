@@ -79,7 +79,7 @@ namespace Oblatix.ManicTime.Server.Users
                 authenticationKey: null,
                 authenticationData: null,
                 hashedPassword: hashedPassword,
-                isServerAdministrator: 1,
+                isServerAdministrator: 0,
                 password: null);
 
             var isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken)
