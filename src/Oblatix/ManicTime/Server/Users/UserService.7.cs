@@ -33,7 +33,7 @@ namespace Oblatix.ManicTime.Server.Users
 
             var serverUsers = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(mtUser.UserType, mtUser.UserKey), CancellationToken.None).ConfigureAwait(false);
             var serverUser = serverUsers.SingleOrDefault();
-            if (serverUser == null || serverUser.LockSecret == null || TripleDesCipher.Decrypt(serverUser.LockSecret) != mtUser.LockSecret) return null;
+            if (serverUser == null || serverUser.LockSecret == null || !ResetSecretsEqual(TripleDesCipher.Decrypt(serverUser.LockSecret), mtUser.LockSecret)) return null;
 
             var passwordHash = _passwordHasher.HashPassword(mtUser.Password);
             var authToken = TripleDesCipher.Encrypt(mtUser.Token);
