@@ -212,6 +212,8 @@ public class UserServiceTests
         var service = server.Get<UserService>();
         var withGuid = await database.SaveAsync(new ServerUser { UserType = "Windows", Username = "DOM\\ann", ObjectGuid = "g1" }, default);
         var withoutGuid = await database.SaveAsync(new ServerUser { UserType = "Windows", Username = "DOM\\ann" }, default);
+        var bea = await database.SaveAsync(new ServerUser { UserType = "Windows", Username = "DOM\\bea", ObjectGuid = "g2" }, default);
+        var beaAgain = await database.SaveAsync(new ServerUser { UserType = "Windows", Username = "DOM\\bea", ObjectGuid = "g3" }, default);
         var upper = await AddUserAsync(server, "Bob@x.io");
         var lower = await database.SaveAsync(new ServerUser(upper) { UserId = 0, Username = "bob@x.io" }, default);
 
@@ -219,7 +221,8 @@ public class UserServiceTests
         await service.RenameDuplicateUsernames(default);
 
         var names = (await database.GetAllUsersAsync(default)).ToDictionary(u => u.Id, u => u.Username);
-        Assert.Equal(["DOM\\ann-1", "DOM\\ann", "Bob@x.io", "bob@x.io_old"], new[] { withGuid, withoutGuid, upper, lower }.Select(u => names[u.Id]));
+        Assert.Equal(["DOM\\ann-1", "DOM\\ann", "DOM\\bea-1", "DOM\\bea", "Bob@x.io", "bob@x.io_old"],
+            new[] { withGuid, withoutGuid, bea, beaAgain, upper, lower }.Select(u => names[u.Id]));
     }
 
     [Fact]

@@ -190,9 +190,9 @@ namespace Oblatix.ManicTime.Server.Users
                 if (checkedUsersAsGuids.Contains(windowsUser.ObjectGuid))
                     continue;
 
-                // A clash means another user has the same username but a different GUID. The
-                // current user is the one renamed, and its GUID is left as is.
-                var duplicateUserAsGuid = windowsUsersInDomain.FirstOrDefault(u => u.Username == windowsUser.Username && u.ObjectGuid != windowsUser.ObjectGuid);
+                // A clash means another user, not renamed in this run, has the same username but a
+                // different GUID. The current user is the one renamed, and its GUID is left as is.
+                var duplicateUserAsGuid = windowsUsersInDomain.FirstOrDefault(u => u.Username == windowsUser.Username && u.ObjectGuid != windowsUser.ObjectGuid && !checkedUsersAsGuids.Contains(u.ObjectGuid));
                 if (duplicateUserAsGuid != null)
                 {
                     // Rename username for the windowsUser with the same GUID, so now we will have two different users with unique user names
