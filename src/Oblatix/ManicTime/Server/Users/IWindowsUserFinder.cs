@@ -5,6 +5,7 @@ namespace Oblatix.ManicTime.Server.Users;
 public enum UserSearchError
 {
     UserNotFound,
+    SearchFailed,
 }
 
 /// <summary>

@@ -151,7 +151,7 @@ namespace Oblatix.ManicTime.Server.Users
                         _logger.LogWarning($@"An error occurred while trying to search for '{manicTimeUser.Username}' Windows user with active directory, error: {error}.");
 
                     // ActiveDirectory user no longer exists
-                    if (!manicTimeUser.IsInactive)
+                    if (!manicTimeUser.IsInactive && error is null or UserSearchError.UserNotFound)
                     {
                         // The current IsSuperAdmin value is passed on, so only the inactive flag
                         // changes.

@@ -33,13 +33,26 @@ public class WindowsUserFinder : IWindowsUserFinder
 	}
 
 	/// <summary>
-	/// Like Find; a name that no account has is told as not found.
+	/// Like Find, and tells a name that no account has apart from a search that failed.
 	/// </summary>
 	[SupportedOSPlatform("windows")]
 	public (WindowsUser, UserSearchError?) FindByName(string username)
 	{
-		var user = Find(username);
-		return (user, user == null ? UserSearchError.UserNotFound : null);
+		try
+		{
+			var user = FindByIdentityReference(new NTAccount(username.Contains('\\') || username.Contains('@')
+				? username
+				: $"{SharedWindowsHelper.GetMachineNetBiosDomain()}\\{username}").Translate(typeof(SecurityIdentifier)));
+			return (user, user == null ? UserSearchError.UserNotFound : null);
+		}
+		catch (IdentityNotMappedException)
+		{
+			return (null, UserSearchError.UserNotFound);
+		}
+		catch (SystemException)
+		{
+			return (null, UserSearchError.SearchFailed);
+		}
 	}
 
 	[SupportedOSPlatform("windows")]
