@@ -100,7 +100,7 @@ public class WindowsUserFinder : IWindowsUserFinder
 		try
 		{
 			using var context = new PrincipalContext(contextType);
-			var userPrincipal = UserPrincipal.FindByIdentity(context, sid);
+			using var userPrincipal = UserPrincipal.FindByIdentity(context, sid);
 			if (userPrincipal != null)
 			{
 				return new UserDetails(userPrincipal.DisplayName, userPrincipal.EmailAddress);
