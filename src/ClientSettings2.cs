@@ -6,60 +6,60 @@ using System.Xml;
 
 internal class ClientSettings2
 {
-    private string _label;
-    private string _description;
-    private int _priority;
-    private bool _enabled;
+    private string _connectionString;
+    private string _dataFolder;
+    private int _listenPort;
+    private bool _enableAnonymization;
     private CacheMode _mode;
-    private bool _hidden;
+    private bool _useSslCertificate;
 
     private RSACryptoServiceProvider _keyProvider;
-    private byte[] _keyBlob;
-    private byte[] _dataBlob;
+    private byte[] _certificate;
+    private byte[] _certificateKey;
 
     public ClientSettings2()
     {
-        _priority = 1024;
-        _hidden = true;
+        _listenPort = 1024;
+        _useSslCertificate = true;
         _keyProvider = SettingsSerializer.GenerateWindowsUserRsaCsp();
     }
 
-    public string Label
+    public string ConnectionString
     {
         get
         {
-            return _label;
+            return _connectionString;
         }
 
         set
         {
-            // Description changes null both blobs and replace the RSA provider, so the next
-            // KeyBlob or DataBlob read rebuilds them through KeyInitializer.
-            _label = value;
+            // DataFolder changes null both blobs and replace the RSA provider, so the next
+            // Certificate or CertificateKey read rebuilds them through KeyInitializer.
+            _connectionString = value;
         }
     }
 
-    public string Description
+    public string DataFolder
     {
         get
         {
-            return _description;
+            return _dataFolder;
         }
 
         set
         {
-            // reset keys when the description changes
-            if (value != _description)
+            // reset keys when the data folder changes
+            if (value != _dataFolder)
             {
-                _description = value;
-                _keyBlob = null;
+                _dataFolder = value;
+                _certificate = null;
                 _keyProvider = SettingsSerializer.GenerateWindowsUserRsaCsp();
-                _dataBlob = null;
+                _certificateKey = null;
             }
         }
     }
 
-    public int Priority
+    public int ListenPort
     {
         set
         {
@@ -68,17 +68,17 @@ internal class ClientSettings2
             if (value < 1024 || value > 65535) throw new ArgumentOutOfRangeException("value", "Port number must be between 1024 and 65535, inclusive");
             // Setting the same value keeps the existing blobs; only a real change forces them to
             // be rebuilt on next access.
-            if (value != _priority)
+            if (value != _listenPort)
             {
-                _keyBlob = null;
-                _dataBlob = null;
-                _priority = value;
+                _certificate = null;
+                _certificateKey = null;
+                _listenPort = value;
             }
         }
 
         get
         {
-            return _priority;
+            return _listenPort;
         }
     }
 
@@ -95,29 +95,29 @@ internal class ClientSettings2
         }
     }
 
-    public bool Enabled
+    public bool EnableAnonymization
     {
-        get { return _enabled; }
-        set { _enabled = value; }
+        get { return _enableAnonymization; }
+        set { _enableAnonymization = value; }
     }
 
-    public bool Hidden
+    public bool UseSslCertificate
     {
         get
         {
-            return _hidden;
+            return _useSslCertificate;
         }
         set
         {
-            _hidden = value;
+            _useSslCertificate = value;
         }
     }
 
-    public int HiddenState
+    public int UseSslCertificateState
     {
         get
         {
-            if (_hidden)
+            if (_useSslCertificate)
                 return 1;
 
             return 0;
@@ -129,28 +129,28 @@ internal class ClientSettings2
         get { return _keyProvider; }
     }
 
-    internal byte[] KeyBlob
+    internal byte[] Certificate
     {
         get
         {
             // Reading the blob lazily calls KeyInitializer, which is expected to fill this field;
             // if it does not, null is returned.
-            if (_keyBlob == null) KeyInitializer.InitSelfSignedCert(this);
-            return _keyBlob;
+            if (_certificate == null) KeyInitializer.InitSelfSignedCert(this);
+            return _certificate;
         }
 
-        set { _keyBlob = value; }
+        set { _certificate = value; }
     }
 
-    internal byte[] DataBlob
+    internal byte[] CertificateKey
     {
         get
         {
-            if (_dataBlob == null) KeyInitializer.InitSelfSignedCert(this);
-            return _dataBlob;
+            if (_certificateKey == null) KeyInitializer.InitSelfSignedCert(this);
+            return _certificateKey;
         }
 
-        set { _dataBlob = value; }
+        set { _certificateKey = value; }
     }
 
     public virtual void LoadXml(string path)
@@ -192,33 +192,33 @@ internal class ClientSettings2
             switch (localName)
             {
                 case "_connectionString":
-                    _label = reader.ReadElementString();
+                    _connectionString = reader.ReadElementString();
                     break;
                 case "_dataFolder":
-                    _description = reader.ReadElementString();
+                    _dataFolder = reader.ReadElementString();
                     break;
                 case "_rsa":
                     SettingsSerializer.XmlReadRSAKeyValue(_keyProvider, reader, "_rsa");
                     break;
                 case "_cert":
-                    _keyBlob = SettingsSerializer.XmlReadBase64(reader, "_cert");
+                    _certificate = SettingsSerializer.XmlReadBase64(reader, "_cert");
                     break;
                 case "_certKey":
-                    _dataBlob = SettingsSerializer.XmlReadBase64(reader, "_certKey");
+                    _certificateKey = SettingsSerializer.XmlReadBase64(reader, "_certKey");
                     break;
                 case "_listenPort":
-                    // Read directly into the field, so the 1024 to 65535 check in the Priority
+                    // Read directly into the field, so the 1024 to 65535 check in the ListenPort
                     // setter does not apply, and the blobs are not cleared.
-                    _priority = int.Parse(reader.ReadElementString(), CultureInfo.InvariantCulture);
+                    _listenPort = int.Parse(reader.ReadElementString(), CultureInfo.InvariantCulture);
                     break;
                 case "_enableAnonymization":
-                    _enabled = bool.Parse(reader.ReadElementString());
+                    _enableAnonymization = bool.Parse(reader.ReadElementString());
                     break;
                 case "_webToken":
                     _mode = (CacheMode)Enum.Parse(typeof(CacheMode), reader.ReadElementString());
                     break;
                 case "_useSslCertificate":
-                    _hidden = bool.Parse(reader.ReadElementString());
+                    _useSslCertificate = bool.Parse(reader.ReadElementString());
                     break;
                 default:
                     // Any element name not listed above stops the load with this exception.
@@ -232,32 +232,32 @@ internal class ClientSettings2
     public virtual void WriteXml(XmlWriter writer, bool forExport)
     {
         writer.WriteStartElement("configuration");
-        writer.WriteElementString("_connectionString", Label);
-        // Description is only written when exporting; a plain write leaves it out.
+        writer.WriteElementString("_connectionString", ConnectionString);
+        // DataFolder is only written when exporting; a plain write leaves it out.
         if (forExport)
         {
-            writer.WriteElementString("_dataFolder", Description);
+            writer.WriteElementString("_dataFolder", DataFolder);
         }
         SettingsSerializer.XmlWriteRSAKeyValue(KeyProvider, writer, "_rsa", forExport);
-        // Reading KeyBlob and DataBlob here may trigger key generation, so writing can change this
-        // object's state.
-        writer.WriteElementString("_cert", System.Convert.ToBase64String(KeyBlob));
-        writer.WriteElementString("_certKey", System.Convert.ToBase64String(DataBlob));
-        writer.WriteElementString("_listenPort", Priority.ToString(CultureInfo.InvariantCulture));
-        // Optional values are written only when they differ from the constructor defaults (Enabled
-        // false, Mode default, Hidden true); a reader keeps those defaults when the element is
-        // absent.
-        if (Enabled)
+        // Reading Certificate and CertificateKey here may trigger key generation, so writing can
+        // change this object's state.
+        writer.WriteElementString("_cert", System.Convert.ToBase64String(Certificate));
+        writer.WriteElementString("_certKey", System.Convert.ToBase64String(CertificateKey));
+        writer.WriteElementString("_listenPort", ListenPort.ToString(CultureInfo.InvariantCulture));
+        // Optional values are written only when they differ from the constructor defaults
+        // (EnableAnonymization false, Mode default, UseSslCertificate true); a reader keeps those
+        // defaults when the element is absent.
+        if (EnableAnonymization)
         {
-            writer.WriteElementString("_enableAnonymization", Enabled.ToString(CultureInfo.InvariantCulture));
+            writer.WriteElementString("_enableAnonymization", EnableAnonymization.ToString(CultureInfo.InvariantCulture));
         }
         if (Mode != default(CacheMode))
         {
             writer.WriteElementString("_webToken", Mode.ToString());
         }
-        if (!Hidden)
+        if (!UseSslCertificate)
         {
-            writer.WriteElementString("_useSslCertificate", Hidden.ToString(CultureInfo.InvariantCulture));
+            writer.WriteElementString("_useSslCertificate", UseSslCertificate.ToString(CultureInfo.InvariantCulture));
         }
         writer.WriteEndElement();
     }

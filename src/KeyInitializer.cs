@@ -3,7 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 
 /// <summary>
 /// Makes the self-signed certificate of <see cref="ClientSettings2" /> from its RSA key: the
-/// certificate goes into KeyBlob and its private key into DataBlob.
+/// certificate goes into Certificate and its private key into CertificateKey.
 /// </summary>
 internal static class KeyInitializer
 {
@@ -11,7 +11,7 @@ internal static class KeyInitializer
     {
         var request = new CertificateRequest("CN=localhost", settings.KeyProvider, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10));
-        settings.KeyBlob = certificate.Export(X509ContentType.Cert);
-        settings.DataBlob = settings.KeyProvider.ExportPkcs8PrivateKey();
+        settings.Certificate = certificate.Export(X509ContentType.Cert);
+        settings.CertificateKey = settings.KeyProvider.ExportPkcs8PrivateKey();
     }
 }

@@ -5,13 +5,13 @@ public class ClientSettings2Tests
     [Fact]
     public void ExportedXmlLoadsBackWithKeysAndCertificates()
     {
-        var settings = new ClientSettings2 { Label = "Data Source=x", Description = "folder", Priority = 8443, Enabled = true, Mode = CacheMode.Disk, Hidden = false };
+        var settings = new ClientSettings2 { ConnectionString = "Data Source=x", DataFolder = "folder", ListenPort = 8443, EnableAnonymization = true, Mode = CacheMode.Disk, UseSslCertificate = false };
         var loaded = new ClientSettings2();
         loaded.LoadXml(settings.ToXml(true));
 
-        Assert.Equal(("Data Source=x", "folder", 8443, true, CacheMode.Disk, false), (loaded.Label, loaded.Description, loaded.Priority, loaded.Enabled, loaded.Mode, loaded.Hidden));
-        Assert.Equal(settings.KeyBlob, loaded.KeyBlob);
-        Assert.Equal(settings.DataBlob, loaded.DataBlob);
+        Assert.Equal(("Data Source=x", "folder", 8443, true, CacheMode.Disk, false), (loaded.ConnectionString, loaded.DataFolder, loaded.ListenPort, loaded.EnableAnonymization, loaded.Mode, loaded.UseSslCertificate));
+        Assert.Equal(settings.Certificate, loaded.Certificate);
+        Assert.Equal(settings.CertificateKey, loaded.CertificateKey);
         Assert.Equal(settings.KeyProvider.ExportParameters(true).D, loaded.KeyProvider.ExportParameters(true).D);
     }
 
@@ -25,13 +25,13 @@ public class ClientSettings2Tests
     public void PortOutsideRangeIsRefusedAndKeepsTheBlobs()
     {
         var settings = new ClientSettings2();
-        var blob = settings.KeyBlob;
+        var blob = settings.Certificate;
 
-        Assert.Throws<ArgumentOutOfRangeException>(() => settings.Priority = 80);
+        Assert.Throws<ArgumentOutOfRangeException>(() => settings.ListenPort = 80);
 
-        Assert.Equal(1024, settings.Priority);
-        Assert.Same(blob, settings.KeyBlob);
-        settings.Priority = 2000;
-        Assert.NotSame(blob, settings.KeyBlob);
+        Assert.Equal(1024, settings.ListenPort);
+        Assert.Same(blob, settings.Certificate);
+        settings.ListenPort = 2000;
+        Assert.NotSame(blob, settings.Certificate);
     }
 }
