@@ -39,13 +39,13 @@ internal class DocumentVersionToken
         // Only the date part of the earliest UpdatedUtcTime is used. Any record updated later that
         // same day gives the same token.
         var firstUpdatedUtcTime = metadata.MinBy(m => m.UpdatedUtcTime)?.UpdatedUtcTime;
-        DateOnly? data = firstUpdatedUtcTime.HasValue ? DateOnly.FromDateTime(firstUpdatedUtcTime.Value) : null;
-        if (data is not null)
+        DateOnly? date = firstUpdatedUtcTime.HasValue ? DateOnly.FromDateTime(firstUpdatedUtcTime.Value) : null;
+        if (date is not null)
         {
             // DayNumber is the count of days since 0001-01-01. GetBytes gives its 4 bytes in
             // machine byte order.
-            var guidBytes = BitConverter.GetBytes(data.Value.DayNumber);
-            _appId = CreateAppId(guidBytes);
+            var dayNumberBytes = BitConverter.GetBytes(date.Value.DayNumber);
+            _appId = CreateAppId(dayNumberBytes);
         }
         else
         {

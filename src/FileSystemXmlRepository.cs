@@ -67,9 +67,9 @@ internal class FileSystemXmlRepository : IXmlRepository
         File.WriteAllBytes(filePath, XmlEncryptionHelper.EncryptXml(element));
     }
 
-    private XElement? LoadDataProtectionKey(FileSystemInfo arg)
+    private XElement? LoadDataProtectionKey(FileSystemInfo file)
     {
-        var filePath = arg.FullName;
+        var filePath = file.FullName;
 
         try
         {

@@ -5,7 +5,7 @@ using System.Xml.Linq;
 
 internal static class XmlEncryptionHelper
 {
-    private static Func<byte[]>? keyFunction;
+    private static Func<byte[]>? _keyFunction;
     private static Func<byte[]>? _ivFunction;
 
     /// <summary>
@@ -14,7 +14,7 @@ internal static class XmlEncryptionHelper
     /// </summary>
     internal static void SetKey(byte[] key)
     {
-        keyFunction = () => key;
+        _keyFunction = () => key;
     }
 
     internal static void SetIv(byte[] iv)
@@ -24,7 +24,7 @@ internal static class XmlEncryptionHelper
 
     public static byte[] EncryptXml(XElement element)
     {
-        if (keyFunction == null || _ivFunction == null)
+        if (_keyFunction == null || _ivFunction == null)
         {
             throw new InvalidOperationException("Key or iv is not set");
         }
@@ -32,7 +32,7 @@ internal static class XmlEncryptionHelper
         using var aes = Aes.Create();
         // The same key and IV are used for every file, so any change to either makes every stored
         // file fail to decrypt.
-        using var encryptor = aes.CreateEncryptor(keyFunction.Invoke(), _ivFunction.Invoke());
+        using var encryptor = aes.CreateEncryptor(_keyFunction.Invoke(), _ivFunction.Invoke());
         using var ms = new MemoryStream();
         using var cryptoStream = new CryptoStream(ms, encryptor, CryptoStreamMode.Write);
         element.Save(cryptoStream);
@@ -46,13 +46,13 @@ internal static class XmlEncryptionHelper
 
     public static XElement DecryptXml(byte[] data)
     {
-        if (keyFunction == null || _ivFunction == null)
+        if (_keyFunction == null || _ivFunction == null)
         {
             throw new InvalidOperationException("Key or iv is not set");
         }
 
         using var aes = Aes.Create();
-        using var decryptor = aes.CreateDecryptor(keyFunction.Invoke(), _ivFunction.Invoke());
+        using var decryptor = aes.CreateDecryptor(_keyFunction.Invoke(), _ivFunction.Invoke());
         using var ms = new MemoryStream();
         // Decryption writes through the crypto stream so the plaintext collects in the memory
         // stream, which is rewound before parsing.

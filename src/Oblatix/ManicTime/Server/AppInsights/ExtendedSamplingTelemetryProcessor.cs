@@ -37,11 +37,11 @@ public class ExtendedSamplingTelemetryProcessor : ITelemetryProcessor
 
     private bool IsExcludedSeverityLevel(ITelemetry telemetry)
     {
-        if (_excludedMinSeverityLevel is not null && telemetry is TraceTelemetry tracse)
+        if (_excludedMinSeverityLevel is not null && telemetry is TraceTelemetry trace)
         {
             // Only traces are checked; the level is inclusive, so with Warning set, Warning, Error
             // and Critical are kept.
-            return tracse.SeverityLevel >= _excludedMinSeverityLevel;
+            return trace.SeverityLevel >= _excludedMinSeverityLevel;
         }
 
         return false;

@@ -59,10 +59,10 @@ public static class LegacyEntityTextDataHelper
     public static string? GetTextDataFromActivity(
         string schemaName,
         string entityTypeName,
-        int? relactedActivityId,
+        int? relatedActivityId,
         string? activityNotes,
         ExpandoObject? other
-    ) => GetTextData(schemaName, entityTypeName, relactedActivityId, activityNotes, other);
+    ) => GetTextData(schemaName, entityTypeName, relatedActivityId, activityNotes, other);
 
     public static string? GetTextDataFromGroup(
         string schemaName,
@@ -73,13 +73,13 @@ public static class LegacyEntityTextDataHelper
     private static string? GetTextData(
         string schemaName,
         string entityTypeName,
-        int? relactedActivityId,
+        int? relatedActivityId,
         string? notes,
         ExpandoObject? other
     )
     {
         // Returns null when there is nothing to write, so no empty root element is produced.
-        if ((other is null || !other.Any()) && !relactedActivityId.HasValue && notes is null)
+        if ((other is null || !other.Any()) && !relatedActivityId.HasValue && notes is null)
         {
             return null;
         }
@@ -92,9 +92,9 @@ public static class LegacyEntityTextDataHelper
 
         IEnumerable<KeyValuePair<string, object?>> values = other ?? Enumerable.Empty<KeyValuePair<string, object?>>();
 
-        if (relactedActivityId is not null)
+        if (relatedActivityId is not null)
         {
-            values = values.Append(KeyValuePair.Create<string, object?>("RelatedActivityId", relactedActivityId));
+            values = values.Append(KeyValuePair.Create<string, object?>("RelatedActivityId", relatedActivityId));
         }
 
         if (notes is not null)
@@ -103,20 +103,20 @@ public static class LegacyEntityTextDataHelper
         }
 
         // Keys go back to Pascal case, mirroring the camel casing done when reading.
-        var xel = values
+        var elements = values
             .Select(v => new XElement(v.Key.ToPascalCase(), v.Value))
             .ToArray();
 
         // An ExpandoObject can still end up with no elements, so this guard remains.
-        if(!xel.Any())
+        if(!elements.Any())
         {
             return null;
         }
 
-        var xname = GetTextDataRootName(schemaName, entityTypeName);
+        var rootName = GetTextDataRootName(schemaName, entityTypeName);
         return new XElement(
-            xname,
-            xel
+            rootName,
+            elements
         ).ToString(SaveOptions.DisableFormatting);
     }
 

@@ -68,8 +68,8 @@ public static class LegacyEntityValueFactory
     )
     {
         // Activities with an invalid start/end interval produce null instead of values.
-        var activitytimeInterval = ActivityTimeInterval.CreateValidOrNull(activity.StartTime, activity.EndTime);
-        if (activitytimeInterval is null)
+        var activityTimeInterval = ActivityTimeInterval.CreateValidOrNull(activity.StartTime, activity.EndTime);
+        if (activityTimeInterval is null)
         {
             return null;
         }
@@ -100,7 +100,7 @@ public static class LegacyEntityValueFactory
                 )
             )
             .Append(KeyValuePair.Create<string, object?>("isActive", activity.IsActive)).ToArray()
-            .Append(activitytimeInterval.CreateFieldValue())
+            .Append(activityTimeInterval.CreateFieldValue())
             .ToArray()
         );
     }

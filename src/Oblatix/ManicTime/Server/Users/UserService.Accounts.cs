@@ -67,7 +67,7 @@ namespace Oblatix.ManicTime.Server.Users
                 throw new ArgumentException($"CreateUser arguments are invalid or missing.");
             }
 
-            var hashedPassword = TripleDesCipher.Encrypt(user.LockSecret);
+            var encryptedLockSecret = TripleDesCipher.Encrypt(user.LockSecret);
 
             var serverUser = ServerUser.CreateNew(
                 "ManicTime",
@@ -78,7 +78,7 @@ namespace Oblatix.ManicTime.Server.Users
                 authenticationToken: null,
                 authenticationKey: null,
                 authenticationData: null,
-                hashedPassword: hashedPassword,
+                lockSecret: encryptedLockSecret,
                 isServerAdministrator: 0,
                 password: null);
 

@@ -63,14 +63,14 @@ public partial class UserService : IUserService
                 await _leaveTypeDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
                 await _tagCombinationListDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
 
-                using var rename = await _assignmentUpdaterFactory
+                using var assignmentUpdater = await _assignmentUpdaterFactory
                                        .CreateAsync(cancellationToken)
                                        .ConfigureAwait(false)
                     ;
 
-                rename.DeleteAll();
+                assignmentUpdater.DeleteAll();
 
-                await rename.CommitAsync(cancellationToken).ConfigureAwait(false)
+                await assignmentUpdater.CommitAsync(cancellationToken).ConfigureAwait(false)
                     ;
             }
         }

@@ -215,8 +215,8 @@ namespace Oblatix.ManicTime.Server.Users
                     continue;
 
                 // A clash here means the same SID under a different username.
-                var duplicateUserAsMac = windowsUsersInDomainExceptChecked.FirstOrDefault(u => u.Username != windowsUser.Username && u.ObjectSid == windowsUser.ObjectSid);
-                if (duplicateUserAsMac != null)
+                var duplicateUserAsSid = windowsUsersInDomainExceptChecked.FirstOrDefault(u => u.Username != windowsUser.Username && u.ObjectSid == windowsUser.ObjectSid);
+                if (duplicateUserAsSid != null)
                 {
                     // Rename username for the windowsUser with the same SID, so now we will have two different users with unique user names
                     string newUsername = await FindNewUsernameAsync(windowsUser.Username, u => u.Username, cancellationToken);

@@ -99,12 +99,12 @@ public class ServerUser : IUserSource
     public bool IsFirstLogOn { get; set; } = true;
 
     /// <summary>
-    /// A new user locked by its encrypted lock secret (hashedPassword) until it is unlocked. The
+    /// A new user locked by its encrypted lock secret (lockSecret) until it is unlocked. The
     /// e-mail is authenticationSource, or for the server's own users their username.
     /// </summary>
     public static ServerUser CreateNew(string userType, string userKey, string username, string? displayName,
         string? authenticationSource, string? authenticationToken, string? authenticationKey, string? authenticationData,
-        string? hashedPassword, int isServerAdministrator, string? password) =>
+        string? lockSecret, int isServerAdministrator, string? password) =>
         new()
         {
             UserType = userType,
@@ -115,7 +115,7 @@ public class ServerUser : IUserSource
             Email = authenticationSource ?? (userType == "ManicTime" ? username : null),
             Token = authenticationToken,
             CookieSecret = authenticationKey,
-            LockSecret = hashedPassword,
+            LockSecret = lockSecret,
             ServerAdministrator = isServerAdministrator,
             Password = password,
         };

@@ -59,12 +59,12 @@ public class SetupController(
 
             if (settings.AuthenticationType() == "ManicTime")
             {
-                var serverUser = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", clientUsername.ToLower()), cancellationToken);
+                var serverUsers = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", clientUsername.ToLower()), cancellationToken);
 
-                if (serverUser.Length == 0)
+                if (serverUsers.Length == 0)
                     return ClientValidStatus.Invalid;
 
-                var serverManicTimeUser = serverUser.SingleOrDefault(user => user.LockSecret == null);
+                var serverManicTimeUser = serverUsers.SingleOrDefault(user => user.LockSecret == null);
 
                 return serverManicTimeUser != null ? ClientValidStatus.Valid : ClientValidStatus.Locked;
             }
