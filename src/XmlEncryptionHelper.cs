@@ -61,7 +61,6 @@ internal static class XmlEncryptionHelper
         cryptoStream.FlushFinalBlock();
 
         ms.Position = 0;
-        var result = XElement.Load(ms);
-        return result;
+        return XElement.Load(ms);
     }
 }

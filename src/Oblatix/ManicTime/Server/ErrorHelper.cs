@@ -22,9 +22,7 @@ namespace Oblatix.ManicTime.Server
 
 		public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
 		{
-			Tuple<string, string, string, string> timelineInfo;
-			var result = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
-			timelineInfo = result;
+			var timelineInfo = await GetTimelineInfoAsync(timelineKey, cancellationToken).ConfigureAwait(false);
 			
 			if (timelineInfo == null)
 			{
@@ -34,7 +32,7 @@ namespace Oblatix.ManicTime.Server
 			return $"Error on timeline {timelineInfo.Item1}, {timelineInfo.Item2}, {timelineInfo.Item3}, {timelineInfo.Item4}. {ex}";
 		}
 
-		private async Task<Tuple<string, string, string, string>> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+		private async Task<Tuple<string, string, string, string>> GetTimelineInfoAsync(string timelineKey, CancellationToken cancellationToken)
 		{
 			try
 			{

@@ -60,7 +60,7 @@ public static class AppInsightsConfigurationExtensions
                 .GetService<ILoggerFactory>()
                 !.CreateLogger(typeof(AppInsightsConfigurationExtensions).FullName!);
 
-            logger!.LogInformation("Sampling enabled: " + appInsightsSamplingSettings.ToJson());
+            logger.LogInformation("Sampling enabled: " + appInsightsSamplingSettings.ToJson());
         }
 
         return app;

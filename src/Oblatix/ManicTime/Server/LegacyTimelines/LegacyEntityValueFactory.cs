@@ -99,7 +99,7 @@ public static class LegacyEntityValueFactory
                         : groupLists[activity.GroupListId].EntityId
                 )
             )
-            .Append(KeyValuePair.Create<string, object?>("isActive", activity.IsActive)).ToArray()
+            .Append(KeyValuePair.Create<string, object?>("isActive", activity.IsActive))
             .Append(activityTimeInterval.CreateFieldValue())
             .ToArray()
         );

@@ -20,9 +20,8 @@ namespace Oblatix.ManicTime.Server.Users {
 
         public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser,
             CancellationToken cancellationToken) {
-            // The cast throws if the instance is not a ServerUser. The user is deactivated and
-            // saved before the lock secrets are regenerated.
-            var user = await DeactivateAsync((ServerUser) manicTimeUser, cancellationToken);
+            // The user is deactivated and saved before the lock secrets are regenerated.
+            var user = await DeactivateAsync(manicTimeUser, cancellationToken);
             await GenerateNewLockSecretsAsync(user, cancellationToken);
             return user;
         }

@@ -65,7 +65,6 @@ public class WindowsUser : IUserSource
 		// Disposing it at the end releases its timer.
 		using var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 		cancellationTokenSource.CancelAfter(timeout);
-		var userDetails = await _getUserDetailsBySidAsync(UserKey, cancellationTokenSource.Token);
-		return userDetails;
+		return await _getUserDetailsBySidAsync(UserKey, cancellationTokenSource.Token);
 	}
 }

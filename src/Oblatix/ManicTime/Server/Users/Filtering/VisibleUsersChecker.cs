@@ -31,8 +31,7 @@ public class VisibleUsersChecker
 
 	public async Task<ServerUser[]> GetAllUsersVisibleToCurrentUserAsync(CancellationToken cancellationToken = default)
 	{
-		var result = await GetUsersVisibleToCurrentUserAsync(null, cancellationToken).ConfigureAwait(false);
-		return result;
+		return await GetUsersVisibleToCurrentUserAsync(null, cancellationToken).ConfigureAwait(false);
 	}
 
 	public async Task<ServerUser[]> GetUsersVisibleToCurrentUserAsync(int[] userIdsToCheck, CancellationToken cancellationToken = default)
