@@ -241,8 +241,8 @@ internal class ClientSettings2
         SettingsSerializer.XmlWriteRSAKeyValue(KeyProvider, writer, "_rsa", forExport);
         // Reading Certificate and CertificateKey here may trigger key generation, so writing can
         // change this object's state.
-        writer.WriteElementString("_cert", System.Convert.ToBase64String(Certificate));
-        writer.WriteElementString("_certKey", System.Convert.ToBase64String(CertificateKey));
+        writer.WriteElementString("_cert", Convert.ToBase64String(Certificate));
+        writer.WriteElementString("_certKey", Convert.ToBase64String(CertificateKey));
         writer.WriteElementString("_listenPort", ListenPort.ToString(CultureInfo.InvariantCulture));
         // Optional values are written only when they differ from the constructor defaults
         // (EnableAnonymization false, Mode default, UseSslCertificate true); a reader keeps those

@@ -11,10 +11,10 @@ public class ExtendedSamplingTelemetryProcessor : ITelemetryProcessor
 {
     private readonly ITelemetryProcessor _next;
     private readonly string[]? _excludedCategories;
-    private readonly Microsoft.ApplicationInsights.DataContracts.SeverityLevel? _excludedMinSeverityLevel;
+    private readonly SeverityLevel? _excludedMinSeverityLevel;
 
     public ExtendedSamplingTelemetryProcessor(ITelemetryProcessor next, string[]? excludedCategories,
-        Microsoft.ApplicationInsights.DataContracts.SeverityLevel? excludedMinSeverityLevel)
+        SeverityLevel? excludedMinSeverityLevel)
     {
         _next = next ?? throw new ArgumentNullException(nameof(next));
         _excludedCategories = excludedCategories;

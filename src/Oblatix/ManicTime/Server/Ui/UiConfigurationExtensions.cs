@@ -55,7 +55,7 @@ public class UiRequestAuthenticationMiddleware
 	/// Only the UiRequests controller's Post action with a string requestName is checked. All other
 	/// requests pass straight through.
 	/// </summary>
-	private static string? GetUiRequestName(Microsoft.AspNetCore.Routing.RouteData routeData) =>
+	private static string? GetUiRequestName(RouteData routeData) =>
 		routeData.Values["controller"] is "UiRequests" &&
 		routeData.Values["action"] is "Post" &&
 		routeData.Values["requestName"] is string uiRequestName

@@ -4,7 +4,7 @@ using Oblatix.ManicTime.Shared.AppSettings;
 namespace Oblatix.ManicTime.Shared.StartupServices;
 
 /// <summary>
-/// Makes the database schema at start; SQLite is the one provider served here.
+/// Makes the database schema at start; SQLite is the one provider supported.
 /// </summary>
 public class StorageConfigurationStartupService(GlobalAppSettings settings) : IStartupService
 {
