@@ -17,12 +17,12 @@ public class ScreenshotDocumentsResource
 
 	public long Sequence { get; set; }
 
-	public static ScreenshotDocumentsResource Create(string OpenIdConnectUserId, string environmentId,
+	public static ScreenshotDocumentsResource Create(string openIdConnectUserId, string environmentId,
 		DateTimeOffset screenshotTime, long sequence)
 	{
 		return new()
 		{
-			OpenIdConnectUserId = OpenIdConnectUserId,
+			OpenIdConnectUserId = openIdConnectUserId,
 			EnvironmentId = environmentId,
 			ScreenshotTime = screenshotTime,
 			Sequence = sequence
